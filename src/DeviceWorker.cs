@@ -81,7 +81,8 @@ public class DeviceWorker
                 NodeInfo n;
                 bool acted = true;
                 int days = ReadDays(nodes);
-                if (Find(nodes, AdTexts) == null) adSince = DateTime.MinValue;
+                bool ad = Find(nodes, AdTexts) != null;
+                if (!ad) adSince = DateTime.MinValue;
                 if ((n = Find(nodes, PopupCloseTexts)) != null) { Tap(n); Log("检测到弹窗，已点击「" + n.Text + "」关闭。"); }
                 else if (Find(nodes, LiveRoomTexts) != null) { Key("KEYCODE_BACK"); Log("误入直播间，已跳出。"); }
                 else if (Find(nodes, RewardTexts) != null)
@@ -92,7 +93,7 @@ public class DeviceWorker
                     if (n != null) Tap(n); else Key("KEYCODE_BACK");
                     refresh();
                 }
-                else if (Find(nodes, AdTexts) != null)
+                else if (ad)
                 {
                     if (adSince == DateTime.MinValue) { adSince = DateTime.Now; Log("广告播放中，等待奖励…"); }
                     else if ((DateTime.Now - adSince).TotalSeconds > AdTimeoutSec) { Key("KEYCODE_BACK"); adSince = DateTime.MinValue; Log("广告等待超时（" + AdTimeoutSec + " 秒），已返回。"); }
