@@ -64,6 +64,7 @@ public class MainForm : Form
     List<string> deviceOrder = new List<string>();
 
     readonly object workersLock = new object();
+    readonly object scrcpyLock = new object();
     readonly object logFileLock = new object();
     volatile string selectedSerial = null;
     bool loadingDeviceConfig = false;
@@ -400,15 +401,17 @@ public class MainForm : Form
             var psi = new ProcessStartInfo(adbPath, args);
             psi.UseShellExecute = false; psi.CreateNoWindow = true; psi.RedirectStandardOutput = true; psi.RedirectStandardError = true;
             psi.StandardOutputEncoding = Encoding.UTF8; psi.StandardErrorEncoding = Encoding.UTF8;
-            Process p = Process.Start(psi);
-            if (p == null) return "";
-            string outBuf = "";
-            Thread to = new Thread(delegate () { try { outBuf = p.StandardOutput.ReadToEnd(); } catch { } });
-            Thread te = new Thread(delegate () { try { p.StandardError.ReadToEnd(); } catch { } });
-            to.IsBackground = true; te.IsBackground = true; to.Start(); te.Start();
-            if (!p.WaitForExit(timeoutMs)) { try { p.Kill(); } catch { } }
-            to.Join(500); te.Join(500);
-            return outBuf == null ? "" : outBuf;
+            using (Process p = Process.Start(psi))
+            {
+                if (p == null) return "";
+                string outBuf = "";
+                Thread to = new Thread(delegate () { try { outBuf = p.StandardOutput.ReadToEnd(); } catch { } });
+                Thread te = new Thread(delegate () { try { p.StandardError.ReadToEnd(); } catch { } });
+                to.IsBackground = true; te.IsBackground = true; to.Start(); te.Start();
+                if (!p.WaitForExit(timeoutMs)) { try { p.Kill(); } catch { } }
+                to.Join(500); te.Join(500);
+                return outBuf == null ? "" : outBuf;
+            }
         }
         catch { return ""; }
     }
@@ -509,6 +512,7 @@ public class MainForm : Form
             if (this.IsDisposed) return;
             if (this.InvokeRequired) { this.BeginInvoke((Action)RebuildDeviceCardsAndCombo); return; }
             flpDevices.SuspendLayout();
+            foreach (var c in cards.Values) c.Dispose();
             flpDevices.Controls.Clear(); cards.Clear();
             syncingCombo = true; cmbPreviewDevice.Items.Clear();
             int sel = -1;
@@ -663,8 +667,8 @@ public class MainForm : Form
     byte[] ScreenCapBytes(string serial)
     {
         if (string.IsNullOrEmpty(serial)) return null;
-        try{ Process p = Process.Start(new ProcessStartInfo(adbPath, "-s " + serial + " exec-out screencap -p"){UseShellExecute=false, CreateNoWindow=true, RedirectStandardOutput=true, RedirectStandardError=true});
-        if (p==null) return null; MemoryStream ms=new MemoryStream(); try{p.StandardOutput.BaseStream.CopyTo(ms);}catch{} try{p.StandardError.ReadToEnd();}catch{} if(!p.WaitForExit(8000)){try{p.Kill();}catch{}} return ms.ToArray(); }catch{return null;}
+        try{ using (Process p = Process.Start(new ProcessStartInfo(adbPath, "-s " + serial + " exec-out screencap -p"){UseShellExecute=false, CreateNoWindow=true, RedirectStandardOutput=true, RedirectStandardError=true})){
+        if (p==null) return null; MemoryStream ms=new MemoryStream(); try{p.StandardOutput.BaseStream.CopyTo(ms);}catch{} try{p.StandardError.ReadToEnd();}catch{} if(!p.WaitForExit(8000)){try{p.Kill();}catch{}} return ms.ToArray(); } }catch{return null;}
     }
 
     void PreviewLoop()
@@ -718,20 +722,23 @@ public class MainForm : Form
 
     void StartScrcpy(string dev)
     {
-        if (string.IsNullOrEmpty(dev) || previewPaused) return;
-        if (scrcpyProc != null) { bool alive = false; try { alive = !scrcpyProc.HasExited; } catch { } if (alive && scrcpySerial == dev) return; StopScrcpy(); }
-        string dir = Path.GetDirectoryName(Application.ExecutablePath);
-        string sc = Path.Combine(dir, "scrcpy", "scrcpy.exe");
-        if (!File.Exists(sc)) return;
-        try
+        lock (scrcpyLock)
         {
-            ProcessStartInfo psi = new ProcessStartInfo(sc, "--no-audio --max-size=720 --max-fps=30 --window-title=设备画面 --window-borderless -s " + dev);
-            psi.WorkingDirectory = Path.Combine(dir, "scrcpy"); psi.UseShellExecute = false; psi.CreateNoWindow = true;
-            scrcpyProc = Process.Start(psi); scrcpySerial = dev; scrcpyOn = true;
-            SetPreviewHint("正在连接投屏：" + dev + " …");
-            new Thread(EmbedScrcpy) { IsBackground = true }.Start();
+            if (string.IsNullOrEmpty(dev) || previewPaused) return;
+            if (scrcpyProc != null) { bool alive = false; try { alive = !scrcpyProc.HasExited; } catch { } if (alive && scrcpySerial == dev) return; StopScrcpy(); }
+            string dir = Path.GetDirectoryName(Application.ExecutablePath);
+            string sc = Path.Combine(dir, "scrcpy", "scrcpy.exe");
+            if (!File.Exists(sc)) return;
+            try
+            {
+                ProcessStartInfo psi = new ProcessStartInfo(sc, "--no-audio --max-size=720 --max-fps=30 --window-title=设备画面 --window-borderless -s " + dev);
+                psi.WorkingDirectory = Path.Combine(dir, "scrcpy"); psi.UseShellExecute = false; psi.CreateNoWindow = true;
+                scrcpyProc = Process.Start(psi); scrcpySerial = dev; scrcpyOn = true;
+                SetPreviewHint("正在连接投屏：" + dev + " …");
+                new Thread(EmbedScrcpy) { IsBackground = true }.Start();
+            }
+            catch { scrcpyOn = false; scrcpyRetryAt = Environment.TickCount + 30000; }
         }
-        catch { scrcpyOn = false; scrcpyRetryAt = Environment.TickCount + 30000; }
     }
 
     void EmbedScrcpy()
@@ -743,8 +750,7 @@ public class MainForm : Form
             if (scrcpyProc == null) return;
             bool exited = false; try { exited = scrcpyProc.HasExited; } catch { }
             if (exited) break;
-            try { scrcpyProc.Refresh(); } catch { }
-            h = scrcpyProc.MainWindowHandle;
+            try { scrcpyProc.Refresh(); h = scrcpyProc.MainWindowHandle; } catch { }
             if (h != IntPtr.Zero) break;
         }
         if (h == IntPtr.Zero)
