@@ -790,7 +790,7 @@ public class MainForm : Form
         {
             try {
                 List<DeviceWorker> snap = new List<DeviceWorker>();
-                lock (workersLock) { foreach (var w in workers.Values) snap.Add(w as DeviceWorker); }
+                lock (workersLock) { foreach (var w in workers.Values) snap.Add(w); }
                 foreach (var w in snap) w.KeepAwakeTick();
             } catch { }
             Thread.Sleep(15000);
