@@ -419,10 +419,7 @@ public class MainForm : Form
     List<string> GetAllOnlineDevices()
     {
         List<string> list = new List<string>();
-        string result = RunAdb("devices", 8000);
-        string text = result.Replace("\r", "");
-        string[] lines = text.Split('\n');
-        foreach (var ln in lines)
+        foreach (var ln in RunAdb("devices", 8000).Replace("\r", "").Split('\n'))
         {
             string t = ln.Trim();
             if (t == "" || t.StartsWith("List of devices")) continue;
@@ -830,8 +827,7 @@ public class MainForm : Form
         if (!File.Exists(ini)) { SaveConfig(); return; }
         try
         {
-            string[] lines = File.ReadAllLines(ini);
-            foreach (string ln in lines)
+            foreach (string ln in File.ReadAllLines(ini))
             {
                 string t = ln.Trim();
                 if (t.StartsWith("package=")) packageName = t.Substring(8).Trim();
