@@ -122,8 +122,8 @@ public class MainForm : Form
 
         var hp = new PictureBox(); hp.SetBounds(18, 12, 28, 28); hp.SizeMode = PictureBoxSizeMode.Zoom; hp.BackColor = Color.Transparent;
         try {
-            string ip = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "assets", "app_icon.png");
-            if (File.Exists(ip)) hp.Image = Image.FromFile(ip);
+            string iconPath = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "assets", "app_icon.png");
+            if (File.Exists(iconPath)) hp.Image = Image.FromFile(iconPath);
             else if (this.Icon != null) hp.Image = this.Icon.ToBitmap();
         } catch { }
         header.Controls.Add(hp);
